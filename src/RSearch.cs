@@ -1078,6 +1078,7 @@ namespace Norvano.ReapSearch.Util
             {
 
                 SortedDictionary<string, string> stagkeys = new SortedDictionary<string, string>();
+                m_format = "xml";
                 string exResult = GetSmartTag(sentity, stagkeys, stagid);
 
                 XmlDocument SearchResultDoc = new XmlDocument();
