@@ -58,10 +58,10 @@ namespace SolrStub
                 {
                     body = Handle(context.Request, ref type);
                 }
-                catch (HttpException exHttp)
+                catch (Exception exRequest)
                 {
-                    status = exHttp.Status;
-                    body = exHttp.Message;
+                    status = exRequest is HttpException ? ((HttpException)exRequest).Status : 400;
+                    body = exRequest.Message;
                     type = "text/plain; charset=UTF-8";
                 }
                 byte[] bytes = new UTF8Encoding(false).GetBytes(body);
@@ -106,14 +106,7 @@ namespace SolrStub
         {
             XmlDocument update = new XmlDocument();
             update.XmlResolver = null;
-            try
-            {
-                update.LoadXml(content);
-            }
-            catch (XmlException exXml)
-            {
-                throw new HttpException(400, exXml.Message);
-            }
+            update.LoadXml(content);
             foreach (XmlNode doc in update.SelectNodes("/add/doc"))
             {
                 Dictionary<string, string> fields = new Dictionary<string, string>();
