@@ -6,6 +6,7 @@ namespace Norvano.ReapSearch.Util
     using System.IO;
     using System.Text;
     using System.Security;
+    using System.Text.RegularExpressions;
     using System.Collections.Generic;
 
     public class RSearch
@@ -236,7 +237,7 @@ namespace Norvano.ReapSearch.Util
                         }
                         else
                         {
-                            boostkeyvalue = item.Value.ToString();
+                            boostkeyvalue = Uri.EscapeDataString(Regex.Replace(item.Value.ToString(), @"[\\+\-!():^\[\]""{}~*?|&;/\s]", @"\$0"));
                         }
 
                         ReapsLogger("REAPS Filter Key Value:" + boostkeyvalue, "Information");
@@ -254,7 +255,7 @@ namespace Norvano.ReapSearch.Util
                 {
                     ReapsLogger("Filter List is not supplied", "Information");
                 }
-                url = rooturl + lookupquery + "&q=" + searchquery + "&wt=" + outputformat + "&start=" + startingRow + "&rows=" + noofrows + "&defType=edismax" + boostfilter;
+                url = rooturl + lookupquery + "&q=" + Uri.EscapeDataString(searchquery) + "&wt=" + outputformat + "&start=" + startingRow + "&rows=" + noofrows + "&defType=edismax" + boostfilter;
                 return url;
             }
             catch (Exception exGetAutoSearchUrl)
@@ -788,8 +789,8 @@ namespace Norvano.ReapSearch.Util
             {
 
                 string searchurl = stagstoreurl + "/select?q=*:*";
-                searchurl = searchurl + "&fq=stag_value:" + stag_value;
-                searchurl = searchurl + "&fq=stag_entity:" + stag_entity;
+                searchurl = searchurl + "&fq=stag_value:" + Uri.EscapeDataString(SolrPhrase(stag_value));
+                searchurl = searchurl + "&fq=stag_entity:" + Uri.EscapeDataString(SolrPhrase(stag_entity));
                 searchurl = searchurl + "&fq=stag_ou:" + m_ouinstance;
                 searchurl = searchurl + "&wt=xml&start=" + m_start + "&rows=" + m_rows + "&defType=edismax";
                 ReapsLogger("REAPS URL:" + searchurl, "Information");
@@ -1042,7 +1043,7 @@ namespace Norvano.ReapSearch.Util
 
                 request.Method = "POST";
 
-                byte[] RequestDocs = System.Text.Encoding.ASCII.GetBytes(requestcontent);
+                byte[] RequestDocs = System.Text.Encoding.UTF8.GetBytes(requestcontent);
 
                 request.ContentType = "text/xml";
                 request.ContentLength = RequestDocs.Length;
@@ -1119,7 +1120,7 @@ namespace Norvano.ReapSearch.Util
 
                 request.Method = "POST";
 
-                byte[] RequestDocs = System.Text.Encoding.ASCII.GetBytes(requestcontent);
+                byte[] RequestDocs = System.Text.Encoding.UTF8.GetBytes(requestcontent);
 
                 request.ContentType = "text/xml";
                 request.ContentLength = RequestDocs.Length;
@@ -1157,21 +1158,21 @@ namespace Norvano.ReapSearch.Util
             try
             {
                 searchURL = stagstoreurl + "/select?q=*%3A*";
-                searchURL = searchURL + "&fq=stag_entity:" + stagentity;
+                searchURL = searchURL + "&fq=stag_entity:" + Uri.EscapeDataString(SolrPhrase(stagentity));
 
                 searchURL = searchURL + "&fq=stag_ou:" + m_ouinstance;
 
                 if (stagid != null)
                 {
-                    searchURL = searchURL + "&fq=stag_id:" + stagid;
+                    searchURL = searchURL + "&fq=stag_id:" + Uri.EscapeDataString(SolrPhrase(stagid));
                 }
 
                 foreach (KeyValuePair<string, string> item in stagContorlValueList)
                 {
-                    searchURL = searchURL + "&fq=stagkey_" + item.Key + ":\"" + item.Value + "\"";
+                    searchURL = searchURL + "&fq=stagkey_" + Uri.EscapeDataString(item.Key) + ":" + Uri.EscapeDataString(SolrPhrase(item.Value));
                 }
                 searchURL += "&fq=((stag_public_private:pb)";
-                searchURL = searchURL + "OR ((stag_public_private:pr) AND (stag_user:" + m_user + ")))";
+                searchURL = searchURL + "OR ((stag_public_private:pr) AND (stag_user:" + Uri.EscapeDataString(SolrPhrase(m_user)) + ")))";
 
                 searchURL += "&wt=" + m_format + "&start=" + m_start + "&rows=" + m_rows + "&defType=edismax";
                 ReapsLogger("REAPS URL:" + searchURL, "Information");

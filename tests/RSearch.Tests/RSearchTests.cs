@@ -113,6 +113,10 @@ namespace Norvano.ReapSearch.Util.Tests
 
             search.filterlist["city"] = "";
             Assert.Equal(new[] { "D6", "D2", "D1", "D3" }, Values(search.GetQuickSearch("T1", ""), "id"));
+
+            Put("t1data", "id", "D7", "ou", "1", "role", "sales", "city", "Daman & Diu", "name", "Uma");
+            search.filterlist["city"] = "Daman & Diu";
+            Assert.Equal(new[] { "D7" }, Values(search.GetAutoSearch("T1", ""), "id"));
         }
 
         [Fact]
@@ -123,6 +127,7 @@ namespace Norvano.ReapSearch.Util.Tests
             search.filterlist["city"] = "Pune";
             Assert.Equal(new[] { "D1" }, Values(search.GetQuickSearch("T1", "R:1"), "id"));
             Assert.True(search.RSearchStatus);
+            Assert.Equal(new[] { "D6", "D2" }, Values(search.GetQuickSearch("T1", "Ravi & Kiran"), "id"));
         }
 
         [Fact]
@@ -194,6 +199,10 @@ namespace Norvano.ReapSearch.Util.Tests
             Assert.Equal(new[] { open, own }, Values(alice.GetSmartTag("order", Keys("ordno", "O1"), null), "stag_id"));
             Assert.Equal(new[] { open }, Values(Caller("bob").GetSmartTag("order", Keys("ordno", "O1"), null), "stag_id"));
             Assert.Equal(new[] { other }, Values(Caller("bob").GetSmartTag("order", new SortedDictionary<string, string>(), other), "stag_id"));
+
+            Caller("José").PutSmartTag("order", Keys("ordno", "O&3"), "café", "PR");
+            Assert.Equal(new[] { "café" }, Values(Caller("José").GetSmartTag("order", Keys("ordno", "O&3"), null), "stag_value"));
+            Assert.Empty(Values(Caller("José Luis").GetSmartTag("order", Keys("ordno", "O&3"), null), "stag_id"));
         }
 
         [Fact]
@@ -212,6 +221,9 @@ namespace Norvano.ReapSearch.Util.Tests
                 "<str name=\"stag_controlid\">invno</str><str name=\"stag_controllbl\">Invoice number</str><str name=\"stag_controlvalue\">I7</str>" +
                 "<str name=\"stag_controlid\">region</str><str name=\"stag_controllbl\">Unknown</str><str name=\"stag_controlvalue\">south</str>" +
                 "</doc></result></response>", search.GetSmartTagDocs("invoice", "overdue"));
+
+            search.PutSmartTag("invoice", Keys("invno", "I8"), "R&D", "pb");
+            Assert.Contains("<str name=\"stag_controlvalue\">I8</str>", search.GetSmartTagDocs("invoice", "R&D"));
         }
 
         [Fact]
@@ -231,6 +243,11 @@ namespace Norvano.ReapSearch.Util.Tests
             Assert.Equal(tag, alice.RemoveSmartTag("receipt", tag));
             Assert.True(alice.RSearchStatus);
             Assert.Empty(Values(bob.GetSmartTag("receipt", Keys(), tag), "stag_id"));
+
+            RSearch jose = Caller("José");
+            tag = jose.PutSmartTag("receipt", Keys("rcpno", "R2"), "checked", "pr");
+            jose.RemoveSmartTag("receipt", tag);
+            Assert.Empty(Values(jose.GetSmartTag("receipt", Keys(), tag), "stag_id"));
         }
 
         [Fact]
