@@ -314,11 +314,16 @@ namespace Norvano.ReapSearch.Util
 
             string result;
             string query=string.Empty;
-            filterlist.Add("id",id);
+            filterlist["id"] = id;
 
             m_format = "xml";
 
             result = GetAutoSearch("REAPSDOCID", query);
+            if (!m_RSearchStatus)
+            {
+                filterlist.Remove("id");
+                return result;
+            }
 
             XmlDocument xdoc = new XmlDocument();
             xdoc.XmlResolver = null;
@@ -336,6 +341,11 @@ namespace Norvano.ReapSearch.Util
             filterlist.Add("document_type", doctype);
             m_format = "xml";
             result = GetAutoSearch("DOC_EVENT_SEARCH_ID", query);
+            if (!m_RSearchStatus)
+            {
+                filterlist.Remove("document_type");
+                return result;
+            }
 
             xdoc.LoadXml(result);
             

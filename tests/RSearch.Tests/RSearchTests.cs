@@ -134,6 +134,11 @@ namespace Norvano.ReapSearch.Util.Tests
         public void GetQuickSearchLaunch_FindsTheDocumentThroughItsTypesSearch()
         {
             Put("parameters", "id", "REAPSDOCID", "SEARCH_ID", "REAPSDOCID", "LOOKUP_QUERY", "/launchdocs/select?fq=id:<id>");
+            RSearch search = Caller("alice");
+            Assert.Equal(string.Empty, search.GetQuickSearchLaunch("INV-1"));
+            Assert.False(search.RSearchStatus);
+            Assert.Empty(search.filterlist);
+
             Put("parameters", "id", "DOC_EVENT_SEARCH_ID", "SEARCH_ID", "DOC_EVENT_SEARCH_ID", "LOOKUP_QUERY", "/launchevents/select?fq=document_type:<document_type>");
             Put("parameters", "id", "INVOICES", "SEARCH_ID", "INVOICES", "LOOKUP_QUERY", "/invoices/select?fq=id:<id>");
             Put("launchdocs", "id", "INV-1", "document_type", "invoice");
@@ -143,10 +148,14 @@ namespace Norvano.ReapSearch.Util.Tests
             Put("invoices", "id", "INV-0", "amount", "50");
             Put("invoices", "id", "INV-1", "amount", "100");
 
-            RSearch search = Caller("alice");
-            Assert.Equal("{\"responseHeader\":{\"status\":0},\"response\":{\"numFound\":1,\"start\":0,\"docs\":[{\"id\":\"INV-1\",\"amount\":\"100\"}]}}",
-                search.GetQuickSearchLaunch("INV-1"));
+            string invoice = "{\"responseHeader\":{\"status\":0},\"response\":{\"numFound\":1,\"start\":0,\"docs\":[{\"id\":\"INV-1\",\"amount\":\"100\"}]}}";
+            Assert.Equal(invoice, search.GetQuickSearchLaunch("INV-1"));
             Assert.True(search.RSearchStatus);
+            Assert.Equal(invoice, search.GetQuickSearchLaunch("INV-1"));
+
+            search.TenantCode = "MISSING";
+            Assert.Equal(string.Empty, search.GetQuickSearchLaunch("INV-1"));
+            Assert.False(search.RSearchStatus);
         }
 
         [Fact]
