@@ -945,7 +945,7 @@ namespace Norvano.ReapSearch.Util
         }
         public string GetSmartTagKeyLbl(string stag_entity, string stag_compcode, string stag_activitycode, string stag_ilbocode,string stagcontrolid)
         {
-            string searchstr = "&fq=(stag_entity:" + stag_entity + " AND stag_compcode:" + stag_compcode + " AND stag_activitycode:" + stag_activitycode
+            string searchstr = "&fq=(stag_entity:" + Uri.EscapeDataString(SolrPhrase(stag_entity)) + " AND stag_compcode:" + stag_compcode + " AND stag_activitycode:" + stag_activitycode
                 + " AND stag_ilbocode:" + stag_ilbocode + " AND stag_controlid:" + stagcontrolid + ")";
             string resultxml;
 

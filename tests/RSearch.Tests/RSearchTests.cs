@@ -231,8 +231,10 @@ namespace Norvano.ReapSearch.Util.Tests
                 "<str name=\"stag_controlid\">region</str><str name=\"stag_controllbl\">Unknown</str><str name=\"stag_controlvalue\">south</str>" +
                 "</doc></result></response>", search.GetSmartTagDocs("invoice", "overdue"));
 
-            search.PutSmartTag("invoice", Keys("invno", "I8"), "R&D", "pb");
-            Assert.Contains("<str name=\"stag_controlvalue\">I8</str>", search.GetSmartTagDocs("invoice", "R&D"));
+            Put("parameters", "id", "LBL2", "DOCUMENT_TYPE", "stag_controls", "stag_entity", "R&D", "stag_compcode", "FIN",
+                "stag_activitycode", "BILL", "stag_ilbocode", "INVMAIN", "stag_controlid", "projno", "stag_controllable", "Project");
+            search.PutSmartTag("R&D", Keys("projno", "P8"), "Q&A", "pb");
+            Assert.Contains("<str name=\"stag_controllbl\">Project</str><str name=\"stag_controlvalue\">P8</str>", search.GetSmartTagDocs("R&D", "Q&A"));
         }
 
         [Fact]
