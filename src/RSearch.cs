@@ -210,11 +210,11 @@ namespace Norvano.ReapSearch.Util
                 lookupquery = lookupquery.Replace("<ouinstance>", m_ouinstance.ToString());
                 boostquery = boostquery.Replace("<ouinstance>", m_ouinstance.ToString());
 
-                lookupquery = lookupquery.Replace("<login_app_rolename>", m_role.ToString());
-                boostquery = boostquery.Replace("<login_app_rolename>", m_role.ToString());
+                lookupquery = lookupquery.Replace("<login_app_rolename>", SolrTerm(m_role.ToString()));
+                boostquery = boostquery.Replace("<login_app_rolename>", SolrTerm(m_role.ToString()));
 
-                lookupquery = lookupquery.Replace("<login_app_Username>", m_user.ToString());
-                boostquery = boostquery.Replace("<login_app_Username>", m_user.ToString());
+                lookupquery = lookupquery.Replace("<login_app_Username>", SolrTerm(m_user.ToString()));
+                boostquery = boostquery.Replace("<login_app_Username>", SolrTerm(m_user.ToString()));
 
                 ReapsLogger("Lookup Query: " + lookupquery, "Information");
                 string boostkeyvariable = string.Empty;
@@ -237,7 +237,7 @@ namespace Norvano.ReapSearch.Util
                         }
                         else
                         {
-                            boostkeyvalue = Uri.EscapeDataString(Regex.Replace(item.Value.ToString(), @"[\\+\-!():^\[\]""{}~*?|&;/\s]", @"\$0"));
+                            boostkeyvalue = SolrTerm(item.Value.ToString());
                         }
 
                         ReapsLogger("REAPS Filter Key Value:" + boostkeyvalue, "Information");
@@ -288,6 +288,11 @@ namespace Norvano.ReapSearch.Util
         private static string SolrPhrase(string value)
         {
             return "\"" + (value ?? string.Empty).Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+        }
+
+        private static string SolrTerm(string value)
+        {
+            return Uri.EscapeDataString(Regex.Replace(value, @"[\\+\-!():^\[\]""{}~*?|&;/\s]", @"\$0"));
         }
 
         private void SetAuthentication(HttpWebRequest request)

@@ -117,6 +117,9 @@ namespace Norvano.ReapSearch.Util.Tests
             Put("t1data", "id", "D7", "ou", "1", "role", "sales", "city", "Daman & Diu", "name", "Uma");
             search.filterlist["city"] = "Daman & Diu";
             Assert.Equal(new[] { "D7" }, Values(search.GetAutoSearch("T1", ""), "id"));
+
+            search.role = "sales manager";
+            Assert.Empty(Values(search.GetAutoSearch("T1", ""), "id"));
         }
 
         [Fact]
