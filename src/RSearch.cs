@@ -516,10 +516,10 @@ namespace Norvano.ReapSearch.Util
         {
             if (tracelvl == "DEBUGLEVEL2")
             {
-                StreamWriter Alpha1 = new StreamWriter(@"c:\reaps_debug.txt", true);
-                Alpha1.WriteLine(sEvent);
-                Alpha1.WriteLine(eventtype);
-                Alpha1.Close();
+                StreamWriter debugwriter = new StreamWriter(@"c:\reaps_debug.txt", true);
+                debugwriter.WriteLine(sEvent);
+                debugwriter.WriteLine(eventtype);
+                debugwriter.Close();
             }
 
 
