@@ -664,12 +664,12 @@ namespace Norvano.ReapSearch.Util
                 return searchResults;
 
             }
-            catch (Exception exReapsAutoSearch)
+            catch (Exception exGetILBOSmartTagState)
             {
-                ReapsLogger(exReapsAutoSearch.Message, "Error");
-                m_RSearchError = exReapsAutoSearch.Message;
+                ReapsLogger(exGetILBOSmartTagState.Message, "Error");
+                m_RSearchError = exGetILBOSmartTagState.Message;
                 m_RSearchStatus = false;
-                return exReapsAutoSearch.Message;
+                return exGetILBOSmartTagState.Message;
             }
 
         }
@@ -726,12 +726,12 @@ namespace Norvano.ReapSearch.Util
                 return searchResults;
 
             }
-            catch (Exception exReapsAutoSearch)
+            catch (Exception exGetSmartTagKeys)
             {
-                ReapsLogger(exReapsAutoSearch.Message, "Error");
-                m_RSearchError = exReapsAutoSearch.Message;
+                ReapsLogger(exGetSmartTagKeys.Message, "Error");
+                m_RSearchError = exGetSmartTagKeys.Message;
                 m_RSearchStatus = false;
-                return exReapsAutoSearch.Message;
+                return exGetSmartTagKeys.Message;
             }
 
         }
@@ -786,12 +786,12 @@ namespace Norvano.ReapSearch.Util
                 return searchResults;
 
             }
-            catch (Exception exReapsAutoSearch)
+            catch (Exception exGetSmartTagList)
             {
-                ReapsLogger(exReapsAutoSearch.Message, "Error");
-                m_RSearchError = exReapsAutoSearch.Message;
+                ReapsLogger(exGetSmartTagList.Message, "Error");
+                m_RSearchError = exGetSmartTagList.Message;
                 m_RSearchStatus = false;
-                return exReapsAutoSearch.Message;
+                return exGetSmartTagList.Message;
             }
         }
 
@@ -1004,10 +1004,10 @@ namespace Norvano.ReapSearch.Util
                 return searchresult;
 
             }
-            catch (Exception exReapsAutoSearch)
+            catch (Exception exGetSmartTagKeyLbl)
             {
-                ReapsLogger(exReapsAutoSearch.Message, "Error");
-                m_RSearchError = exReapsAutoSearch.Message;
+                ReapsLogger(exGetSmartTagKeyLbl.Message, "Error");
+                m_RSearchError = exGetSmartTagKeyLbl.Message;
                 m_RSearchStatus = false;
                 return "Unknown";
             }
@@ -1156,10 +1156,10 @@ namespace Norvano.ReapSearch.Util
                 m_RSearchStatus = true;
                 return stagid;
             }
-            catch (Exception exPutSmartTag)
+            catch (Exception exRemoveSmartTag)
             {
-                ReapsLogger(exPutSmartTag.Message, "Error");
-                m_RSearchError = exPutSmartTag.Message;
+                ReapsLogger(exRemoveSmartTag.Message, "Error");
+                m_RSearchError = exRemoveSmartTag.Message;
                 m_RSearchStatus = false;
                 return stagid;
             }
@@ -1224,10 +1224,10 @@ namespace Norvano.ReapSearch.Util
                 return searchResults;
 
             }
-            catch (Exception exReapsAutoSearch)
+            catch (Exception exGetSmartTag)
             {
-                ReapsLogger(exReapsAutoSearch.Message, "Error");
-                m_RSearchError = exReapsAutoSearch.Message;
+                ReapsLogger(exGetSmartTag.Message, "Error");
+                m_RSearchError = exGetSmartTag.Message;
                 m_RSearchStatus = false;
                 return string.Empty;
             }
