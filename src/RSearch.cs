@@ -217,8 +217,8 @@ namespace Norvano.ReapSearch.Util
                 boostquery = boostquery.Replace("<login_app_Username>", SolrTerm(m_user.ToString()));
 
                 ReapsLogger("Lookup Query: " + lookupquery, "Information");
-                string boostkeyvariable = string.Empty;
-                string boostkeyvalue = string.Empty;
+                string filterkeyvariable = string.Empty;
+                string filterkeyvalue = string.Empty;
 
                 if (this.filterlist != null)
                 {
@@ -228,21 +228,21 @@ namespace Norvano.ReapSearch.Util
                     {
                         ReapsLogger("Filter List  Forming the Placeholder for Key", "Information");
 
-                        boostkeyvariable = "<" + item.Key + ">";
-                        ReapsLogger("REAPS Filter Key:" + boostkeyvariable, "Information");
+                        filterkeyvariable = "<" + item.Key + ">";
+                        ReapsLogger("REAPS Filter Key:" + filterkeyvariable, "Information");
 
                         if (item.Value == null || item.Value == "")
                         {
-                            boostkeyvalue = "*";
+                            filterkeyvalue = "*";
                         }
                         else
                         {
-                            boostkeyvalue = SolrTerm(item.Value.ToString());
+                            filterkeyvalue = SolrTerm(item.Value.ToString());
                         }
 
-                        ReapsLogger("REAPS Filter Key Value:" + boostkeyvalue, "Information");
-                        lookupquery = lookupquery.Replace(boostkeyvariable, boostkeyvalue);
-                        boostquery = boostquery.Replace(boostkeyvariable, boostkeyvalue);
+                        ReapsLogger("REAPS Filter Key Value:" + filterkeyvalue, "Information");
+                        lookupquery = lookupquery.Replace(filterkeyvariable, filterkeyvalue);
+                        boostquery = boostquery.Replace(filterkeyvariable, filterkeyvalue);
                     }
                     if (boostquery != "")
                     {
