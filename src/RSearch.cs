@@ -237,7 +237,7 @@ namespace Norvano.ReapSearch.Util
                         }
                         else
                         {
-                            filterkeyvalue = SolrTerm(item.Value.ToString());
+                            filterkeyvalue = SolrTerm(item.Value);
                         }
 
                         ReapsLogger("REAPS Filter Key Value:" + filterkeyvalue, "Information");
