@@ -400,15 +400,13 @@ namespace Norvano.ReapSearch.Util
                         response.StatusCode,
                         response.StatusDescription));
 
-                    System.Net.WebResponse resp = request.GetResponse();
-                    System.IO.Stream stream = resp.GetResponseStream();
+                    System.IO.Stream stream = response.GetResponseStream();
 
                     System.IO.StreamReader sr = new System.IO.StreamReader(stream);
 
                     resultStr = sr.ReadToEnd();
 
                     sr.Close();
-                    resp.Close();
                 }
 
                 m_RSearchStatus = true;
@@ -440,13 +438,11 @@ namespace Norvano.ReapSearch.Util
                     response.StatusDescription));
 
 
-                System.Net.WebResponse resp = request.GetResponse();
-                System.IO.Stream stream = resp.GetResponseStream();
+                System.IO.Stream stream = response.GetResponseStream();
                 System.IO.StreamReader sr = new System.IO.StreamReader(stream);
                 string result = sr.ReadToEnd();
 
                 sr.Close();
-                resp.Close();
 
                 return result;
             }
@@ -649,15 +645,13 @@ namespace Norvano.ReapSearch.Util
                         response.StatusCode,
                         response.StatusDescription));
 
-                    System.Net.WebResponse resp = request.GetResponse();
-                    System.IO.Stream stream = resp.GetResponseStream();
+                    System.IO.Stream stream = response.GetResponseStream();
 
                     System.IO.StreamReader sr = new System.IO.StreamReader(stream);
 
                     searchResults = sr.ReadToEnd();
 
                     sr.Close();
-                    resp.Close();
                 }
 
                 m_RSearchStatus = true;
@@ -711,15 +705,13 @@ namespace Norvano.ReapSearch.Util
                         response.StatusCode,
                         response.StatusDescription));
 
-                    System.Net.WebResponse resp = request.GetResponse();
-                    System.IO.Stream stream = resp.GetResponseStream();
+                    System.IO.Stream stream = response.GetResponseStream();
 
                     System.IO.StreamReader sr = new System.IO.StreamReader(stream);
 
                     searchResults = sr.ReadToEnd();
 
                     sr.Close();
-                    resp.Close();
                 }
 
                 m_RSearchStatus = true;
@@ -771,15 +763,13 @@ namespace Norvano.ReapSearch.Util
                         response.StatusCode,
                         response.StatusDescription));
 
-                    System.Net.WebResponse resp = request.GetResponse();
-                    System.IO.Stream stream = resp.GetResponseStream();
+                    System.IO.Stream stream = response.GetResponseStream();
 
                     System.IO.StreamReader sr = new System.IO.StreamReader(stream);
 
                     searchResults = sr.ReadToEnd();
 
                     sr.Close();
-                    resp.Close();
                 }
 
                 m_RSearchStatus = true;
@@ -827,15 +817,13 @@ namespace Norvano.ReapSearch.Util
                         response.StatusCode,
                         response.StatusDescription));
 
-                    System.Net.WebResponse resp = request.GetResponse();
-                    System.IO.Stream stream = resp.GetResponseStream();
+                    System.IO.Stream stream = response.GetResponseStream();
 
                     System.IO.StreamReader sr = new System.IO.StreamReader(stream);
 
                     resultStr = sr.ReadToEnd();
 
                     sr.Close();
-                    resp.Close();
                 }
 
                 m_RSearchStatus = true;
@@ -985,15 +973,13 @@ namespace Norvano.ReapSearch.Util
                         response.StatusCode,
                         response.StatusDescription));
 
-                    System.Net.WebResponse resp = request.GetResponse();
-                    System.IO.Stream stream = resp.GetResponseStream();
+                    System.IO.Stream stream = response.GetResponseStream();
 
                     System.IO.StreamReader sr = new System.IO.StreamReader(stream);
 
                     resultxml = sr.ReadToEnd();
 
                     sr.Close();
-                    resp.Close();
                 }
 
                 m_RSearchStatus = true;
@@ -1209,15 +1195,13 @@ namespace Norvano.ReapSearch.Util
                         response.StatusCode,
                         response.StatusDescription));
 
-                    System.Net.WebResponse resp = request.GetResponse();
-                    System.IO.Stream stream = resp.GetResponseStream();
+                    System.IO.Stream stream = response.GetResponseStream();
 
                     System.IO.StreamReader sr = new System.IO.StreamReader(stream);
 
                     searchResults = sr.ReadToEnd();
 
                     sr.Close();
-                    resp.Close();
                 }
 
                 m_RSearchStatus = true;
