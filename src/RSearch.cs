@@ -311,8 +311,7 @@ namespace Norvano.ReapSearch.Util
         #region Public Methods
         public string GetQuickSearch(string searchid, string query)
         {
-            string finalresult = GetAutoSearch(searchid, query);
-            return finalresult;
+            return GetAutoSearch(searchid, query);
         }
         public string GetQuickSearchLaunch(string id)
         {
@@ -986,8 +985,7 @@ namespace Norvano.ReapSearch.Util
                 XmlDocument SearchResultDoc = new XmlDocument();
                 SearchResultDoc.XmlResolver = null;
                 SearchResultDoc.LoadXml(resultxml);
-                string searchresult = SearchResultDoc.SelectSingleNode("/response/result/doc/str[(@name='stag_controllable')]").InnerXml;
-                return searchresult;
+                return SearchResultDoc.SelectSingleNode("/response/result/doc/str[(@name='stag_controllable')]").InnerXml;
 
             }
             catch (Exception exGetSmartTagKeyLbl)
